@@ -1,0 +1,11 @@
+namespace BackupManager.Classes
+{
+    public enum LogLevel
+    {
+        Debug = 0,
+        Info = 1,
+        Warning = 2,
+        Error = 3,
+        Fatal = 4
+    }
+}
