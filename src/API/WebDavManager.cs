@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Threading.Tasks;
 
 namespace BackupManager.API
@@ -55,6 +56,20 @@ namespace BackupManager.API
         public async Task<WebDav.WebDavStreamResponse> DownloadFile(string path)
         {
             return await WebDavClient.GetProcessedFile(BaseAddress.AbsoluteUri + "/" + path);
+        }
+
+        // Throws when the server refuses, so that a refused upload never counts as done.
+        public async Task UploadFile(string localPath, string remoteDirectory)
+        {
+            string remotePath = BaseAddress.AbsoluteUri + "/" + remoteDirectory + "/" + Uri.EscapeDataString(Path.GetFileName(localPath));
+            using (var stream = File.OpenRead(localPath))
+            {
+                var response = await WebDavClient.PutFile(remotePath, stream);
+                if (!response.IsSuccessful)
+                {
+                    throw new HttpRequestException($"Uploading '{localPath}' failed with status {response.StatusCode}");
+                }
+            }
         }
 
 

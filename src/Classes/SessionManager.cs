@@ -171,7 +171,15 @@ namespace BackupManager.Classes
             var loginResponse = await this.GetLoginToken();
             SetCredentials("", "");
             IsLoggedIn = false;
-            Process.Start(loginResponse.login);
+            try
+            {
+                Process.Start(loginResponse.login);
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // Mono on Linux cannot open an address this way.
+                Process.Start("xdg-open", loginResponse.login);
+            }
             while (!IsLoggedIn)
             {
                 var pollResponse = await this.PollLoginStatus(loginResponse.poll.endpoint, loginResponse.poll.token);
@@ -192,8 +200,8 @@ namespace BackupManager.Classes
                 request.AddHeader("OCS-APIRequest", "true");
                 this.RestClient.ExecuteAsync<OCSResponseWithoutData>(request);
                 File.Delete(Path.Combine(Program.APP_DATA_PATH, SESSION_FILE_NAME));
-                Directory.Delete(DirectoryMetadataManager.METADATA_FILE_PATH);
-                Directory.Delete(ConfigurationManager.CONFIG_FILE_PATH);
+                File.Delete(DirectoryMetadataManager.METADATA_FILE_PATH);
+                File.Delete(ConfigurationManager.CONFIG_FILE_PATH);
                 this.QuotaFree = 0;
                 this.QuotaTotal = 0;
                 this.QuotaUsed = 0;

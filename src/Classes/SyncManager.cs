@@ -132,11 +132,14 @@ namespace BackupManager.Classes {
             foreach(var watcher in Watchers) {
                 watcher.EnableRaisingEvents = false;
             }
-            // Timers are stopped and disposed but left in the dictionary; a later change event for
-            // the same path will find a disposed timer.
-            foreach(var timer in WatchTimers) {
-                timer.Value.Stop();
-                timer.Value.Dispose();
+            // Timers are stopped, disposed and dropped, so a later change event for the same path
+            // starts a new one.
+            lock(WatchTimersLock) {
+                foreach(var timer in WatchTimers) {
+                    timer.Value.Stop();
+                    timer.Value.Dispose();
+                }
+                WatchTimers.Clear();
             }
             Program.LogManager.Info(LOG_DOMAIN, "Monitoring stopped for all directories");
         }

@@ -63,7 +63,7 @@ namespace BackupManager.Classes {
                     }
 
                     try {
-                        Program.WebDavAdapter.UploadFile(item.Item1, item.Item2).Wait();
+                        Program.WebDavAdapter.UploadFile(item.Item1, item.Item2).GetAwaiter().GetResult();
                         Program.LogManager.Info(LOG_DOMAIN, "Uploaded '" + item.Item1 + "'");
                         if(item.Item3) {
                             // The local copy is deleted only after the upload task completed
