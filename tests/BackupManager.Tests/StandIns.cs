@@ -61,9 +61,14 @@ namespace BackupManager.Tests
             WaitUntil(() => Answers(CLOUD));
         }
 
+        public void EnsureCloud()
+        {
+            if (Cloud.HasExited) StartCloud();
+        }
+
         public void StopCloud()
         {
-            Cloud.Kill();
+            if (!Cloud.HasExited) Cloud.Kill();
             Cloud.WaitForExit();
         }
 
@@ -135,6 +140,7 @@ namespace BackupManager.Tests
         public virtual void Dispose()
         {
             if (!Stopped) Program.Stop();
+            StandIns.EnsureCloud();
             foreach (var entry in Directory.EnumerateFileSystemEntries(StandIns.UserFolder))
             {
                 if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry);
