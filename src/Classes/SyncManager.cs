@@ -134,13 +134,11 @@ namespace BackupManager.Classes {
             }
             // Timers are stopped, disposed and dropped, so a later change event for the same path
             // starts a new one.
-            lock(WatchTimersLock) {
-                foreach(var timer in WatchTimers) {
-                    timer.Value.Stop();
-                    timer.Value.Dispose();
-                }
-                WatchTimers.Clear();
+            foreach(var timer in WatchTimers) {
+                timer.Value.Stop();
+                timer.Value.Dispose();
             }
+            WatchTimers.Clear();
             Program.LogManager.Info(LOG_DOMAIN, "Monitoring stopped for all directories");
         }
 

@@ -117,14 +117,16 @@ namespace BackupManager.Tests
         public async Task PausedMonitoringUploadsNothingUntilResumed()
         {
             await WatchFolder(Mapping);
+            Write("paused.txt", "pending");
+            Thread.Sleep(1000);
             Program.SyncManager.StopMonitoring();
             Write("paused.txt", "while paused");
             Thread.Sleep(12000);
             Assert.False(File.Exists(Remote("paused.txt")));
 
             Program.SyncManager.StartMonitoring();
-            Write("resumed.txt", "after resume");
-            WaitForUpload("resumed.txt", "after resume");
+            Write("paused.txt", "after resume");
+            WaitForUpload("paused.txt", "after resume");
         }
 
         [Fact]
