@@ -46,8 +46,14 @@ namespace BackupManager.Tests
             return folder;
         }
 
-        private static Process Run(string file, string arguments) =>
-            Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root });
+        private static Process Run(string file, string arguments)
+        {
+            var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root });
+            // Their request logs are read and dropped, so that a full pipe never stops them.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
 
         private static bool Answers(string address)
         {
