@@ -232,7 +232,6 @@ namespace BackupManager
         {
             if (!(FoldersList.SelectedItem is Classes.DirectoryMapping mapping)) return;
             Program.SyncManager.UnwatchDirectory(mapping);
-            Classes.WatchedDirectory.SetWatchedDirectories(Program.SyncManager.GetWatchedDirectories());
             ShowFolders();
         }
 

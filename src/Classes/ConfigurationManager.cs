@@ -64,13 +64,16 @@ namespace BackupManager.Classes
 
         public string GetString(ConfigurationOption option, string defaultValue = "")
         {
-            if (Config.ContainsKey(option.ToString()))
-               return Config[option.ToString()];
+            lock (FlushLock)
+            {
+                if (Config.ContainsKey(option.ToString()))
+                   return Config[option.ToString()];
 
-            // Save default value.
-            Config[option.ToString()] = defaultValue;
+                // Save default value.
+                Config[option.ToString()] = defaultValue;
 
-            return defaultValue;
+                return defaultValue;
+            }
         }
 
         public bool GetBoolean(ConfigurationOption option, bool defaultValue)
@@ -80,7 +83,10 @@ namespace BackupManager.Classes
 
         public void Set(ConfigurationOption option, object value)
         {
-            Config[option.ToString()] = value.ToString();
+            lock (FlushLock)
+            {
+                Config[option.ToString()] = value.ToString();
+            }
             // Restarting the one-shot timer delays the save until 1000 ms after the latest change,
             // so a burst of changes gives one write.
             AutoFlushTimer.Stop();
@@ -90,9 +96,10 @@ namespace BackupManager.Classes
         private void Flush()
         {
             // The lock is static, so timer-driven and Dispose flushes never write the temporary
-            // file at the same time.
+            // file at the same time; a timer flush that comes after Dispose finds nothing to save.
             lock (FlushLock)
             {
+                if (Config == null) return;
                 // Writing a temporary file first keeps a failed write from truncating the existing
                 // configuration.
                 File.WriteAllLines(CONFIG_FILE_PATH + ".tmp", Config.Select(c => c.Key + "=" + c.Value).ToArray());
@@ -108,8 +115,12 @@ namespace BackupManager.Classes
             AutoFlushTimer.Stop();
             AutoFlushTimer.Dispose();
             AutoFlushTimer = null;
-            Config.Clear();
-            Config = null;
+            // Under the lock, so that a timer flush never writes the configuration half cleared.
+            lock (FlushLock)
+            {
+                Config.Clear();
+                Config = null;
+            }
         }
     }
 }

@@ -208,6 +208,9 @@ namespace BackupManager.Classes
                 this.DisplayName = "";
                 this.username = "";
                 this.password = "";
+                this.IsLoggedIn = false;
+                // ExecuteAsync has already signed the revocation above; later requests carry no credentials.
+                this.RestClient.Authenticator = null;
             });
         }
 
@@ -216,8 +219,7 @@ namespace BackupManager.Classes
             try
             {
                 await this.RefreshMetadata();
-                this.IsLoggedIn = true;
-                return true;
+                return this.IsLoggedIn;
             }
             catch (Exception)
             {
@@ -240,6 +242,7 @@ namespace BackupManager.Classes
             }
             catch (Exception)
             {
+                this.IsLoggedIn = false;
             }
         }
 

@@ -116,6 +116,8 @@ namespace BackupManager.Classes {
 
             var dirMaps = Directories.Where(d => d.Local == directory.Local && d.Remote == directory.Remote);
             Directories = Directories.Except(dirMaps).ToList();
+            // As in WatchDirectory, the remaining list replaces the config file contents.
+            WatchedDirectory.SetWatchedDirectories(Directories.ToArray());
             Program.LogManager.Info(LOG_DOMAIN, "Stopped watching directory " + directory.Local);
         }
 
@@ -143,9 +145,10 @@ namespace BackupManager.Classes {
         }
 
         private DirectoryMapping? GetDirectoryMappingFromPath(string path) {
-            // Matching is a case-insensitive prefix test, so with overlapping folders the first
-            // mapping in list order wins.
-            var mappings = Directories.Where(d => path.ToLower().StartsWith(d.Local.ToLower()));
+            // Matching is a case-insensitive prefix test up to a separator, so with overlapping
+            // folders the first mapping in list order wins, and a sibling such as "Photos2" is not
+            // taken for "Photos".
+            var mappings = Directories.Where(d => path.ToLower().StartsWith(d.Local.ToLower().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
             if(mappings.Count() == 0) {
                 return null;
             }
@@ -155,16 +158,15 @@ namespace BackupManager.Classes {
 
         private void OnFileSystemWatcherFileChanged(object source, FileSystemEventArgs e) {
             // Each change restarts the countdown, so a file is processed only after 5000 ms with
-            // no further change events.
-            if(WatchTimers.ContainsKey(e.FullPath)) {
-                Program.LogManager.Debug(LOG_DOMAIN, "Restarting countdown timer for " + e.FullPath);
-                WatchTimers[e.FullPath].Stop();
-                WatchTimers[e.FullPath].Start();
-            } else {
-                Program.LogManager.Debug(LOG_DOMAIN, "Starting countdown timer for " + e.FullPath);
-                // Creation happens under the lock because watcher and timer callbacks can run on
-                // different threads.
-                lock(WatchTimersLock) {
+            // no further change events. Both happen under the lock because watcher and timer
+            // callbacks can run on different threads.
+            lock(WatchTimersLock) {
+                if(WatchTimers.ContainsKey(e.FullPath)) {
+                    Program.LogManager.Debug(LOG_DOMAIN, "Restarting countdown timer for " + e.FullPath);
+                    WatchTimers[e.FullPath].Stop();
+                    WatchTimers[e.FullPath].Start();
+                } else {
+                    Program.LogManager.Debug(LOG_DOMAIN, "Starting countdown timer for " + e.FullPath);
                     WatchTimers[e.FullPath] = new FileWatchTimer(FS_WATCH_TIMEOUT, e.FullPath);
                     WatchTimers[e.FullPath].TimeoutReached += new EventHandler<FileWatchTimerElapsedEvent>(OnWatchTimerTimeout);
                     WatchTimers[e.FullPath].Enabled = true;
@@ -177,6 +179,8 @@ namespace BackupManager.Classes {
             lock(WatchTimersLock) {
                 if(WatchTimers.ContainsKey(e.FullPath)) {
                     WatchTimers[e.FullPath].Stop();
+                    WatchTimers[e.FullPath].Dispose();
+                    WatchTimers.Remove(e.FullPath);
                 }
             }
         }
@@ -184,10 +188,12 @@ namespace BackupManager.Classes {
         private void OnFileSystemWatcherFileRenamed(object sender, System.IO.RenamedEventArgs e) {
             Program.LogManager.Debug(LOG_DOMAIN, "Restarting countdown timer. File '" + e.FullPath + "' renamed.");
             lock(WatchTimersLock) {
-                // The old path's timer is stopped but its entry kept; the new name gets a fresh
-                // countdown of its own.
+                // The old path's timer is stopped and dropped; the new name gets a fresh countdown
+                // of its own.
                 if(WatchTimers.ContainsKey(e.OldFullPath)) {
                     WatchTimers[e.OldFullPath].Stop();
+                    WatchTimers[e.OldFullPath].Dispose();
+                    WatchTimers.Remove(e.OldFullPath);
                 }
                 WatchTimers[e.FullPath] = new FileWatchTimer(FS_WATCH_TIMEOUT, e.FullPath);
                 WatchTimers[e.FullPath].TimeoutReached += new EventHandler<FileWatchTimerElapsedEvent>(OnWatchTimerTimeout);
@@ -280,11 +286,15 @@ namespace BackupManager.Classes {
         }
 
         public void Dispose() {
+            Program.NetworkMonitor.AvailabilityChanged -= OnNetworkAvailabilityChanged;
             StopMonitoring();
             UploadManager.Dispose();
             UploadManager = null;
             MetadataManager.Dispose();
             MetadataManager = null;
+            foreach(var watcher in Watchers) {
+                watcher.Dispose();
+            }
             Watchers.Clear();
             Watchers = null;
             Directories.Clear();

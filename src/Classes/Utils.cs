@@ -30,7 +30,7 @@ namespace BackupManager.Classes
 
         public static void RClone(string args)
         {
-            var process = new Process();
+            using var process = new Process();
             var currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             process.StartInfo.FileName = Path.Combine(currentDirectory, "rclone.exe");
             // The config path is quoted so spaces in it survive, but args is appended as given, so
@@ -45,7 +45,7 @@ namespace BackupManager.Classes
 
         public static string RCloneWithOutput(string args)
         {
-            var process = new Process();
+            using var process = new Process();
             var currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             process.StartInfo.FileName = Path.Combine(currentDirectory, "rclone.exe");
             process.StartInfo.Arguments = $"--config=\"{Path.Combine(Program.APP_DATA_PATH, "rclone.conf")}\" {args}";
@@ -55,11 +55,15 @@ namespace BackupManager.Classes
             // Redirecting the streams requires UseShellExecute to be false.
             process.StartInfo.UseShellExecute = false;
             process.Start();
+            // Both streams are read to their end while the tool runs, so that a full pipe never
+            // stops it before it exits.
+            var error = process.StandardError.ReadToEndAsync();
+            var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             if (process.ExitCode != 0)
-                throw new Exception(process.StandardError.ReadLine());
+                throw new Exception(new StringReader(error.Result).ReadLine());
             // Only the first output line is returned, and null if there was no output.
-            return process.StandardOutput.ReadLine();
+            return new StringReader(output).ReadLine();
         }
 
         /// <summary>

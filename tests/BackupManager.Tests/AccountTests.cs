@@ -42,6 +42,8 @@ namespace BackupManager.Tests
             var revoke = await ClientFor(Program.SessionManager.GetNetworkCredentials()).DeleteAsync(StandIns.CLOUD + "/ocs/v2.php/core/apppassword");
             Assert.True(revoke.IsSuccessStatusCode);
             Assert.False(await new SessionManager(new Mutex(), new RestClient(StandIns.CLOUD), StandIns.CLOUD).IsCredentialsValid());
+            Assert.False(await Program.SessionManager.Login());
+            Assert.False(Program.SessionManager.IsLoggedIn);
         }
 
         [Fact]
@@ -70,6 +72,7 @@ namespace BackupManager.Tests
             await Program.SessionManager.SignOut();
 
             Assert.False(Program.SessionManager.IsSignedIn);
+            Assert.False(Program.SessionManager.IsLoggedIn);
             Assert.False(File.Exists(SessionFile));
             Assert.False(File.Exists(DirectoryMetadataManager.METADATA_FILE_PATH));
             Assert.False(File.Exists(ConfigurationManager.CONFIG_FILE_PATH));

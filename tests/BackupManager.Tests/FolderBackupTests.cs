@@ -71,8 +71,16 @@ namespace BackupManager.Tests
         public async Task ChangedFilesAreUploadedOnceNoProcessHoldsThem()
         {
             await WatchFolder(Mapping);
+            // A folder whose name begins with the first one's goes to its own remote folder.
+            var sibling = new DirectoryMapping() { Local = Local + "2", Remote = "Other" };
+            Directory.CreateDirectory(sibling.Local);
+            Program.SyncManager.WatchDirectory(sibling);
+            Thread.Sleep(2000);
             Write("new.txt", "created while watched");
+            File.WriteAllText(Path.Combine(sibling.Local, "other.txt"), "beside");
             WaitForUpload("new.txt", "created while watched");
+            StandIns.WaitUntil(() => File.Exists(Path.Combine(StandIns.UserFolder, "Other", "other.txt")), UPLOAD_SECONDS);
+            Assert.False(File.Exists(Remote("other.txt")));
 
             using (var held = new StreamWriter(Path.Combine(Local, "held.txt")))
             {
@@ -102,7 +110,6 @@ namespace BackupManager.Tests
         {
             await WatchFolder(Mapping);
             Program.SyncManager.UnwatchDirectory(Mapping);
-            WatchedDirectory.SetWatchedDirectories(Program.SyncManager.GetWatchedDirectories());
             Write("late.txt", "after removal");
             Thread.Sleep(12000);
             Assert.False(File.Exists(Remote("late.txt")));
@@ -141,6 +148,8 @@ namespace BackupManager.Tests
             StandIns.WaitUntil(() => available == false);
             Write("offline.txt", "changed while away");
             Thread.Sleep(12000);
+            // The failed upload is left for the resynchronisation rather than retried.
+            Assert.Contains("Skipping '" + Path.Combine(Local, "offline.txt") + "'", File.ReadAllText(LogManager.LOG_FILE_PATH));
             StandIns.StartCloud();
             StandIns.WaitUntil(() => available == true);
 
