@@ -1,5 +1,3 @@
-using System;
-
 namespace BackupManager.API
 {
     public class LoginPollDetails
@@ -19,7 +17,7 @@ namespace BackupManager.API
 
     public class LoginResponse
     {
-        public System.String login
+        public string login
         {
             get;
             set;
@@ -34,19 +32,19 @@ namespace BackupManager.API
 
     public class LoginPollResponse
     {
-        public System.String server
+        public string server
         {
             get;
             set;
         }
 
-        public System.String loginName
+        public string loginName
         {
             get;
             set;
         }
 
-        public System.String appPassword
+        public string appPassword
         {
             get;
             set;

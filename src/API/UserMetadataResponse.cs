@@ -1,34 +1,32 @@
-using System;
-
 namespace BackupManager.API
 {
     public class UserMetadataQuotaSetup
     {
-        public System.Int64 free
+        public long free
         {
             get;
             set;
         }
 
-        public System.Int64 used
+        public long used
         {
             get;
             set;
         }
 
-        public System.Int64 total
+        public long total
         {
             get;
             set;
         }
 
-        public System.Int64 relative
+        public long relative
         {
             get;
             set;
         }
 
-        public System.Int64 quota
+        public long quota
         {
             get;
             set;
@@ -37,7 +35,7 @@ namespace BackupManager.API
 
     public class UserMetadataResponseData
     {
-        public System.String displayname
+        public string displayname
         {
             get;
             set;

@@ -1,5 +1,3 @@
-using System;
-
 namespace BackupManager.API.OCS
 {
     public class OCSResponse<T>
@@ -36,19 +34,19 @@ namespace BackupManager.API.OCS
     
     public class OCSResponseMetadata
     {
-        public System.String status
+        public string status
         {
             get;
             set;
         }
 
-        public System.Int32 statuscode
+        public int statuscode
         {
             get;
             set;
         }
 
-        public System.String message
+        public string message
         {
             get;
             set;
@@ -57,18 +55,13 @@ namespace BackupManager.API.OCS
     
     public class ShareInformation
     {
-
-        public ShareInformation()
-        {
-        }
-
-        public System.String url
+        public string url
         {
             get;
             set;
         }
 
-        public System.String token
+        public string token
         {
             get;
             set;

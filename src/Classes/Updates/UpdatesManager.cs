@@ -10,12 +10,7 @@ namespace BackupManager.Classes.Updates
 {
     public class Metadata
     {
-
-        public Metadata()
-        {
-        }
-
-        public System.Collections.Generic.List<Package> packages
+        public List<Package> packages
         {
             get;
             set;
@@ -24,11 +19,6 @@ namespace BackupManager.Classes.Updates
     
     public class Package
     {
-
-        public Package()
-        {
-        }
-
         public string id
         {
             get;
@@ -50,11 +40,6 @@ namespace BackupManager.Classes.Updates
     
     public class Release
     {
-
-        public Release()
-        {
-        }
-
         public string environment
         {
             get;
