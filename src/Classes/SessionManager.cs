@@ -146,7 +146,7 @@ namespace BackupManager.Classes
         private async Task<LoginResponse> GetLoginToken()
         {
             var request = new RestRequest("index.php/login/v2", Method.POST, DataFormat.Json);
-            var response = await this.RestClient.ExecuteAsync<LoginResponse>(request) as RestResponse<LoginResponse>;
+            var response = await this.RestClient.ExecuteAsync<LoginResponse>(request);
             if (response.IsSuccessful)
             {
                 return response.Data;
@@ -162,7 +162,7 @@ namespace BackupManager.Classes
             {
                 token = loginToken
             });
-            var response = await this.RestClient.ExecuteAsync<LoginPollResponse>(request) as RestResponse<LoginPollResponse>;
+            var response = await this.RestClient.ExecuteAsync<LoginPollResponse>(request);
             return new Tuple<bool, LoginPollResponse>(response.IsSuccessful, response.Data);
         }
 
@@ -250,7 +250,7 @@ namespace BackupManager.Classes
         {
             var request = new RestRequest($"ocs/v1.php/cloud/users/{this.username}", Method.GET, DataFormat.Json);
             request.AddHeader("OCS-APIRequest", "true");
-            var response = await this.RestClient.ExecuteAsync<OCSJsonResponse<UserMetadataResponseData>>(request) as RestResponse<OCSJsonResponse<UserMetadataResponseData>>;
+            var response = await this.RestClient.ExecuteAsync<OCSJsonResponse<UserMetadataResponseData>>(request);
             if (response.IsSuccessful)
             {
                 if (response.Data.ocs.meta.status == "ok")
