@@ -109,7 +109,7 @@ namespace BackupManager.Classes.Updates
         private async Task<string> DownloadMetadata()
         {
             string updatesMetadataUri = $"{httpRoot}/{UPDATES_METADATA_FILENAME}";
-            string localMetadataPath = Path.Combine(UPDATES_PATH, "metadata.json");
+            string localMetadataPath = Path.Combine(UPDATES_PATH, UPDATES_METADATA_FILENAME);
             await WebClient.DownloadFileTaskAsync(new Uri(updatesMetadataUri), localMetadataPath);
             return File.ReadAllText(localMetadataPath);
         }
