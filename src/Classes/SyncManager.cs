@@ -86,7 +86,7 @@ namespace BackupManager.Classes {
                 watcher.Path = directory.Local;
                 watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
                 watcher.Filter = "*.*";
-                watcher.Deleted += new FileSystemEventHandler(OnFilesystemWatcherFileDeleted);
+                watcher.Deleted += new FileSystemEventHandler(OnFileSystemWatcherFileDeleted);
                 watcher.Changed += new FileSystemEventHandler(OnFileSystemWatcherFileChanged);
                 watcher.Renamed += new RenamedEventHandler(OnFileSystemWatcherFileRenamed);
                 // New watchers follow the current monitoring state, so a folder added while
@@ -174,7 +174,7 @@ namespace BackupManager.Classes {
             }
         }
 
-        private void OnFilesystemWatcherFileDeleted(object sender, System.IO.FileSystemEventArgs e) {
+        private void OnFileSystemWatcherFileDeleted(object sender, FileSystemEventArgs e) {
             Program.LogManager.Debug(LOG_DOMAIN, "Stopping countdown timer. File '" + e.FullPath + "' deleted.");
             lock(WatchTimersLock) {
                 if(WatchTimers.ContainsKey(e.FullPath)) {
@@ -185,7 +185,7 @@ namespace BackupManager.Classes {
             }
         }
 
-        private void OnFileSystemWatcherFileRenamed(object sender, System.IO.RenamedEventArgs e) {
+        private void OnFileSystemWatcherFileRenamed(object sender, RenamedEventArgs e) {
             Program.LogManager.Debug(LOG_DOMAIN, "Restarting countdown timer. File '" + e.FullPath + "' renamed.");
             lock(WatchTimersLock) {
                 // The old path's timer is stopped and dropped; the new name gets a fresh countdown
