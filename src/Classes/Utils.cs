@@ -22,7 +22,7 @@ namespace BackupManager.Classes
 
                 return default(T);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return default(T);
             }
